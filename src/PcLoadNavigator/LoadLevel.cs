@@ -1,0 +1,9 @@
+namespace PcLoadNavigator
+{
+    public enum LoadLevel
+    {
+        Low,
+        Medium,
+        High,
+    }
+}

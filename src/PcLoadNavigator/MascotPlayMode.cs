@@ -1,0 +1,11 @@
+namespace PcLoadNavigator
+{
+    public enum MascotPlayMode
+    {
+        Fixed,
+
+        Random,
+
+        Sequential,
+    }
+}

@@ -1,0 +1,9 @@
+namespace PcLoadNavigator
+{
+    public enum QuotaChipMode
+    {
+        Auto,
+        Always,
+        Never,
+    }
+}
