@@ -29,13 +29,6 @@ namespace PcLoadNavigator.Tests
             }
         }
 
-        private static string TempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "pcln-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
         [Fact]
         public void HelpPrintsTheUsageAndExitsZero()
         {
@@ -72,7 +65,7 @@ namespace PcLoadNavigator.Tests
         [Fact]
         public void CaptureSavesTheThreeScreensAtBothSizes()
         {
-            string dir = TempDir();
+            string dir = Ui.TempDir();
             Assert.Equal(0, RunExe("--capture \"" + dir + "\"", out string output));
             string[] files = Directory.GetFiles(dir, "*.png");
             Assert.Equal(6, files.Length);
@@ -88,7 +81,7 @@ namespace PcLoadNavigator.Tests
         [Fact]
         public void CaptureLiveSavesNormalAndTimelineFromThisMachine()
         {
-            string dir = TempDir();
+            string dir = Ui.TempDir();
             Assert.Equal(0, RunExe("--capture \"" + Path.Combine(dir, "live.png") + "\" --live", out string output));
             string[] names = Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(n => n).ToArray();
             Assert.Equal(new[] { "live_1040x720.png", "live_1040x720_timeline.png", "live_1280x820.png", "live_1280x820_timeline.png" }, names);
@@ -98,7 +91,7 @@ namespace PcLoadNavigator.Tests
         [Fact]
         public void SelftestWritesEveryCheckAndItsExitCode()
         {
-            string path = Path.Combine(TempDir(), "out.json");
+            string path = Path.Combine(Ui.TempDir(), "out.json");
             Assert.Equal(0, RunExe("--selftest \"" + path + "\"", out _));
             var root = (Dictionary<string, object>)Json.Parse(File.ReadAllText(path));
             var checks = (List<object>)root["checks"];

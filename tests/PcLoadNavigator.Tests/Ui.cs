@@ -21,14 +21,45 @@ namespace PcLoadNavigator.Tests
             if (Directory.Exists(DailyLog.FolderPath)) Directory.Delete(DailyLog.FolderPath, true);
         }
 
-        /// <summary>The normal start's window (settings.txt, sampling, tray), shown and sampled once.</summary>
-        public static MainForm OpenLive()
+        /// <summary>The normal start's window (settings.txt, sampling, tray), shown and sampled once, then closed as a user closes it.</summary>
+        public static void Live(Action<MainForm> body)
         {
             Theme.Initialize(null);
             MainForm form = new MainForm(AppSettings.Load(), false);
-            form.Show();
-            Pump(() => Get<Snapshot>(form, "current") != null);
-            return form;
+            try
+            {
+                form.Show();
+                Pump(() => Get<Snapshot>(form, "current") != null);
+                body(form);
+            }
+            finally
+            {
+                if (!form.IsDisposed) form.Close();
+            }
+        }
+
+        /// <summary>The folder of a stand-in in stubs/.</summary>
+        public static string Stub(string name)
+        {
+            string dir = Storage.AppDir;
+            while (!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir);
+            return Path.Combine(dir, "stubs", name);
+        }
+
+        public static string TempDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "pcln-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        /// <summary>Runs body with PATH changed, and puts PATH back.</summary>
+        public static void WithPath(string path, Action body)
+        {
+            string saved = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", path);
+            try { body(); }
+            finally { Environment.SetEnvironmentVariable("PATH", saved); }
         }
 
         public static void Pump(Func<bool> until, int timeoutMs = 15000)
