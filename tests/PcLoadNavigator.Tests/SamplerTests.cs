@@ -70,10 +70,10 @@ namespace PcLoadNavigator.Tests
             string work = Path.Combine(Ui.TempDir(), "shop-api");
             Directory.CreateDirectory(codex);
             Directory.CreateDirectory(work);
-            File.WriteAllText(Path.Combine(codex, "agent.js"), "setTimeout(() => {}, 300000);");
-            File.WriteAllText(Path.Combine(work, "server.js"), "setTimeout(() => {}, 300000);");
-            Process ai = Start("node", Path.Combine(codex, "agent.js"));
-            Process app = Start("node", Path.Combine(work, "server.js"));
+            File.WriteAllText(Path.Combine(codex, "agent.py"), "import time\ntime.sleep(300)\n");
+            File.WriteAllText(Path.Combine(work, "server.py"), "import time\ntime.sleep(300)\n");
+            Process ai = Start("/usr/bin/python3", Path.Combine(codex, "agent.py"));
+            Process app = Start("/usr/bin/python3", Path.Combine(work, "server.py"));
             try
             {
                 var sampler = new SystemSampler();
