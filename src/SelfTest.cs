@@ -23,8 +23,7 @@ namespace PcLoadNavigator
             var checks = new List<Check>();
             try
             {
-                CheckDemoWindow(checks);
-                CheckSampler(checks);
+                CheckWindow(checks);
                 CheckPositions(checks);
             }
             catch (Exception ex)
@@ -54,8 +53,8 @@ namespace PcLoadNavigator
             Program.WriteLine((ok ? "OK   " : "NG   ") + name + ": " + detail);
         }
 
-        // 固定データの画面: 2 つの大きさの配置と、展開・終了ボタンの保護
-        private static void CheckDemoWindow(List<Check> checks)
+        // 固定データの画面: 2 つの大きさの配置と、展開・終了ボタンの保護。続けて実測の値を映す
+        private static void CheckWindow(List<Check> checks)
         {
             using (MainForm form = new MainForm(new AppSettings(), true))
             {
@@ -100,12 +99,26 @@ namespace PcLoadNavigator
                     Add(checks, "キャラクター画像", (mascot != null) == pictures && form.TestMascotAvailable == pictures,
                         pictures ? "画像を読み込めました" : "画像がないので表示しません");
                 }
+
+                Snapshot live = CheckSampler(checks);
+                if (live != null)
+                {
+                    form.TestSetSnapshot(live);
+                    List<string> problems = form.CheckLayout();
+                    Add(checks, "実測の表示", problems.Count == 0, problems.Count == 0 ? "はみ出し・重なりなし" : string.Join(" / ", problems.ToArray()));
+                    int self = (int)Native.GetCurrentProcessId();
+                    int category = -1;
+                    foreach (CategoryInfo c in live.Categories)
+                        if (c.Processes.Exists(p => p.Pid == self)) category = c.Index;
+                    form.TestSelect(category, self);
+                    Add(checks, "自分自身は保護", category >= 0 && !form.TestKillButtonEnabled, "PID " + self + ": " + form.TestKillReasonText);
+                }
                 form.Close();
             }
         }
 
         // 実測: 2 回の採取で値が範囲内に収まり、分類の CPU が全体と一致する
-        private static void CheckSampler(List<Check> checks)
+        private static Snapshot CheckSampler(List<Check> checks)
         {
             SystemSampler sampler = new SystemSampler();
             sampler.Sample();
@@ -114,7 +127,7 @@ namespace PcLoadNavigator
             if (s == null)
             {
                 Add(checks, "実測", false, "採取できませんでした");
-                return;
+                return null;
             }
             int count = 0;
             double cpu = 0;
@@ -129,6 +142,7 @@ namespace PcLoadNavigator
             Add(checks, "分類の CPU の合計", Math.Abs(cpu - s.CpuPercent) < 0.051,
                 string.Format("分類の合計 {0:0.0}% / 全体 {1:0.0}%", cpu, s.CpuPercent));
             Add(checks, "採取の重なり", sampler.MaxInFlight == 1, "同時に動いた採取 " + sampler.MaxInFlight + " 件");
+            return s;
         }
 
         // 保存した窓の位置: 画面内なら使い、画面外なら使わない
