@@ -108,12 +108,15 @@ static unsigned long long start_of(int pid)
     return stat_fields(pid, v, 22, 22) ? v[0] : 0;
 }
 
+/* seconds since 1970 at boot; it does not change, so it is read once */
 static unsigned long long boot_time(void)
 {
+    static unsigned long long btime;
     char buf[8192];
-    if (read_file("/proc/stat", buf, sizeof buf) <= 0) return 0;
+    if (btime || read_file("/proc/stat", buf, sizeof buf) <= 0) return btime;
     char *p = strstr(buf, "\nbtime ");
-    return p ? strtoull(p + 7, NULL, 10) : 0;
+    btime = p ? strtoull(p + 7, NULL, 10) : 0;
+    return btime;
 }
 
 static void set_ft(FILETIME *ft, unsigned long long v)
