@@ -85,6 +85,13 @@ static int read_file(const char *path, char *buf, size_t size)
     return (int)total;
 }
 
+/* the number that follows key in a /proc text, or 0 */
+static unsigned long long number_after(const char *buf, const char *key)
+{
+    const char *p = strstr(buf, key);
+    return p ? strtoull(p + strlen(key), NULL, 10) : 0;
+}
+
 /* /proc/<pid>/stat: fields after the name, numbered as in proc(5) */
 static int stat_fields(int pid, unsigned long long *out, int first, int last)
 {
@@ -114,8 +121,7 @@ static unsigned long long boot_time(void)
     static unsigned long long btime;
     char buf[8192];
     if (btime || read_file("/proc/stat", buf, sizeof buf) <= 0) return btime;
-    char *p = strstr(buf, "\nbtime ");
-    btime = p ? strtoull(p + 7, NULL, 10) : 0;
+    btime = number_after(buf, "\nbtime ");
     return btime;
 }
 
@@ -263,20 +269,14 @@ typedef struct {
     uint64_t total_phys, avail_phys, total_page, avail_page, total_virtual, avail_virtual, avail_ext;
 } MEMORYSTATUSEX;
 
-static unsigned long long meminfo_kb(const char *buf, const char *key)
-{
-    const char *p = strstr(buf, key);
-    return p ? strtoull(p + strlen(key), NULL, 10) : 0;
-}
-
 BOOL GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
 {
     char buf[8192];
     if (!m || read_file("/proc/meminfo", buf, sizeof buf) <= 0) return 0;
-    m->total_phys = meminfo_kb(buf, "MemTotal:") * 1024;
-    m->avail_phys = meminfo_kb(buf, "MemAvailable:") * 1024;
-    m->total_page = m->total_phys + meminfo_kb(buf, "SwapTotal:") * 1024;
-    m->avail_page = m->avail_phys + meminfo_kb(buf, "SwapFree:") * 1024;
+    m->total_phys = number_after(buf, "MemTotal:") * 1024;
+    m->avail_phys = number_after(buf, "MemAvailable:") * 1024;
+    m->total_page = m->total_phys + number_after(buf, "SwapTotal:") * 1024;
+    m->avail_page = m->avail_phys + number_after(buf, "SwapFree:") * 1024;
     m->dwMemoryLoad = m->total_phys ? (uint32_t)((m->total_phys - m->avail_phys) * 100 / m->total_phys) : 0;
     return m->total_phys > 0;
 }
@@ -297,12 +297,6 @@ BOOL GetSystemTimes(FILETIME *idle, FILETIME *kernel, FILETIME *user)
 
 typedef struct { uint64_t read_ops, write_ops, other_ops, read_bytes, write_bytes, other_bytes; } IO_COUNTERS;
 
-static unsigned long long io_value(const char *buf, const char *key)
-{
-    const char *p = strstr(buf, key);
-    return p ? strtoull(p + strlen(key), NULL, 10) : 0;
-}
-
 BOOL GetProcessIoCounters(HANDLE p, IO_COUNTERS *io)
 {
     struct handle *h = process(p);
@@ -311,10 +305,10 @@ BOOL GetProcessIoCounters(HANDLE p, IO_COUNTERS *io)
     snprintf(path, sizeof path, "/proc/%d/io", h->pid);
     if (read_file(path, buf, sizeof buf) <= 0) return 0;
     memset(io, 0, sizeof *io);
-    io->read_bytes = io_value(buf, "rchar: ");
-    io->write_bytes = io_value(buf, "wchar: ");
-    io->read_ops = io_value(buf, "syscr: ");
-    io->write_ops = io_value(buf, "syscw: ");
+    io->read_bytes = number_after(buf, "rchar: ");
+    io->write_bytes = number_after(buf, "wchar: ");
+    io->read_ops = number_after(buf, "syscr: ");
+    io->write_ops = number_after(buf, "syscw: ");
     return 1;
 }
 
@@ -348,9 +342,9 @@ BOOL K32GetProcessMemoryInfo(HANDLE p, PROCESS_MEMORY_COUNTERS_EX *m, uint32_t c
     if (read_file(path, buf, sizeof buf) <= 0) return 0;
     memset(m, 0, sizeof *m);
     m->cb = sizeof *m;
-    m->ws = meminfo_kb(buf, "VmRSS:") * 1024;
-    m->peak_ws = meminfo_kb(buf, "VmHWM:") * 1024;
-    m->private_usage = meminfo_kb(buf, "RssAnon:") * 1024;
+    m->ws = number_after(buf, "VmRSS:") * 1024;
+    m->peak_ws = number_after(buf, "VmHWM:") * 1024;
+    m->private_usage = number_after(buf, "RssAnon:") * 1024;
     m->pagefile = m->private_usage;
     return 1;
 }
