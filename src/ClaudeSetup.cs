@@ -176,8 +176,8 @@ namespace PcLoadNavigator
                     sw.Flush();
                     fs.Flush(true);
                 }
-                if (File.Exists(SettingsPath)) File.Delete(SettingsPath);
-                File.Move(temp, SettingsPath);
+                if (File.Exists(SettingsPath)) File.Replace(temp, SettingsPath, null);
+                else File.Move(temp, SettingsPath);
             }
             catch (Exception)
             {

@@ -71,7 +71,7 @@ namespace PcLoadNavigator
             }
             if (!Categorizer.IsTerminableCategory(p.Category))
             {
-                d.Reason = "この分類は保護対象です。終了できるのは Webブラウザ / Codex Desktop / クラウド同期 / その他のアプリ だけです。";
+                d.Reason = "この分類は保護対象です。終了できるのは Webブラウザ / Codex Desktop / AIイラスト / クラウド同期 / その他のアプリ だけです。";
                 return d;
             }
             if (p.Pid < 5)

@@ -67,8 +67,8 @@ namespace PcLoadNavigator
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
                 string temp = path + ".tmp";
                 System.IO.File.WriteAllText(temp, text, new UTF8Encoding(false));
-                if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
-                System.IO.File.Move(temp, path);
+                if (System.IO.File.Exists(path)) System.IO.File.Replace(temp, path, null);
+                else System.IO.File.Move(temp, path);
             }
             catch (Exception) { }
         }

@@ -1,4 +1,4 @@
-# PC負荷ナビ: Claude Code の status-line から呼ばれる受け渡しスクリプト。
+﻿# PC負荷ナビ: Claude Code の status-line から呼ばれる受け渡しスクリプト。
 # 標準入力の status-line JSON を、そのまま <Dest>\claude_status.json へ保存し (一時ファイル → 置き換え、BOM なし UTF-8)、
 # status-line に出す 1 行を書く。
 param(

@@ -318,6 +318,8 @@ namespace PcLoadNavigator.Tests
                 Assert.Equal(ClaudeSetup.State.Ours, ClaudeSetup.Inspect());
                 Assert.Contains("\"theme\": \"dark\"", File.ReadAllText(settings));
                 Assert.Equal("{\n  \"theme\": \"dark\"\n}", File.ReadAllText(settings + ".bak"));
+                // statusLine が呼ぶ Windows PowerShell 5.1 は BOM のない .ps1 を ANSI で読み、日本語が化ける
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(ClaudeSetup.TeeScriptPath).Take(3));
             }
             finally
             {

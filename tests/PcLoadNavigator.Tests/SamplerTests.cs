@@ -135,6 +135,13 @@ namespace PcLoadNavigator.Tests
                 Assert.False(d.Allowed);
                 Assert.EndsWith("。", d.Reason);
             }
+
+            // 保護の理由は、終了できる分類 (AIイラストも) を挙げる
+            ProcInfo art = browser();
+            art.Category = Categorizer.AiArt;
+            Assert.True(SafeTerminator.Check(art, 1000, 1).Allowed);
+            art.Category = Categorizer.WindowsFeature;
+            Assert.Contains(Categorizer.Names[Categorizer.AiArt], SafeTerminator.Check(art, 1000, 1).Reason);
         }
 
         [Fact]
