@@ -10,7 +10,7 @@ namespace PcLoadNavigator
     public sealed class CategoryListView : Control
     {
         private Snapshot snapshot;
-        private readonly bool[] expanded = new bool[8];
+        private readonly bool[] expanded = new bool[Categorizer.Count];
         private readonly VScrollBar scroll = new VScrollBar();
         private readonly List<Row> rows = new List<Row>();
         private int hoverRow = -1;
@@ -90,14 +90,14 @@ namespace PcLoadNavigator
 
         public int FocusedCategory
         {
-            get { return (SelectedCategory >= 0 && SelectedCategory < 8) ? SelectedCategory : 0; }
+            get { return (SelectedCategory >= 0 && SelectedCategory < Categorizer.Count) ? SelectedCategory : 0; }
         }
 
         private void Rebuild()
         {
             rows.Clear();
             int top = Theme.S(6);
-            for (int c = 0; c < 8; c++)
+            for (int c = 0; c < Categorizer.Count; c++)
             {
                 Row cat = new Row();
                 cat.IsCategory = true; cat.CategoryIndex = c; cat.Top = top; cat.Height = RowHeightCategory;
@@ -419,7 +419,7 @@ namespace PcLoadNavigator
             Theme.DrawText(g, p.Pid.ToString(), Theme.Small, c.Pid, Theme.TextSub, ContentAlignment.MiddleLeft);
             Theme.DrawText(g, p.CpuPercent.ToString("0.0") + "%", Theme.Small, c.Cpu, Theme.GaugeColor(p.CpuPercent * 3), ContentAlignment.MiddleRight);
             bool hasIo = p.IoMBps >= 0.05;
-            Theme.DrawText(g, Fmt.MBps(p.IoMBps), Theme.Small, c.Io, hasIo ? Theme.GaugeColor(p.IoMBps / 150.0 * 100) : Theme.TextSub, ContentAlignment.MiddleRight);
+            Theme.DrawText(g, Fmt.MBps(p.IoMBps), Theme.Small, c.Io, hasIo ? Theme.GaugeColor(p.IoMBps / DiskMeter.ReferenceMBps * 100) : Theme.TextSub, ContentAlignment.MiddleRight);
             Theme.DrawText(g, Fmt.Bytes(p.WorkingSet), Theme.Small, c.Memory, Theme.Text, ContentAlignment.MiddleRight);
         }
 

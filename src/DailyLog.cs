@@ -161,7 +161,7 @@ namespace PcLoadNavigator
             sb.Append(FormatMarker).Append("\r\n");
             sb.Append("# drives=").Append(driveNames).Append("\r\n");
             sb.Append("# categories=");
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Categorizer.Count; i++)
             {
                 if (i > 0) sb.Append(',');
                 sb.Append(i).Append(':').Append(Categorizer.Names[i]);
@@ -184,7 +184,7 @@ namespace PcLoadNavigator
 
             int level = (int)(s.MainCause == null ? LoadLevel.Low : s.MainCause.Level);
             int cat = s.MainCauseIndex;
-            if (cat < 0 || cat >= 8) cat = 7;
+            if (cat < 0 || cat >= Categorizer.Count) cat = Categorizer.OtherApps;
 
             StringBuilder sb = new StringBuilder(64);
             sb.Append(s.Time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture)).Append(',');

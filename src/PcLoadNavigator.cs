@@ -178,7 +178,7 @@ namespace PcLoadNavigator
                         // 採取を数回回して実測値で描く
                         for (int k = 0; k < 3; k++)
                         {
-                            System.Threading.Thread.Sleep(700);
+                            Thread.Sleep(700);
                             cap.TestSampleNow();
                             Application.DoEvents();
                         }
@@ -192,7 +192,7 @@ namespace PcLoadNavigator
                         int h = sizes[size_i, 1];
                         cap.Size = new Size(Theme.S(w), Theme.S(h));
                         Application.DoEvents();
-                        if (!live) { cap.TestSelect(2, -1); }
+                        if (!live) { cap.TestSelect(Categorizer.Browser, -1); }
                         cap.Refresh();
                         Application.DoEvents();
                         string normal = Path.Combine(folder, prefix + "_" + w + "x" + h + ".png");
@@ -208,15 +208,15 @@ namespace PcLoadNavigator
                         if (!live)
                         {
                             cap.TestExpandAll(false);
-                            cap.TestExpand(7, true);
-                            cap.TestSelect(7, 12320);
+                            cap.TestExpand(Categorizer.OtherApps, true);
+                            cap.TestSelect(Categorizer.OtherApps, DemoData.UnknownRuntimePid);
                             cap.Refresh();
                             Application.DoEvents();
                             string runtime = Path.Combine(folder, prefix + "_" + w + "x" + h + "_runtime.png");
                             using (Bitmap bmp = cap.CaptureBitmap()) { bmp.Save(runtime, System.Drawing.Imaging.ImageFormat.Png); }
                             WriteLine("保存: " + runtime);
                             cap.TestExpandAll(false);
-                            cap.TestExpand(2, true);
+                            cap.TestExpand(Categorizer.Browser, true);
                         }
                     }
                     cap.Close();

@@ -398,7 +398,7 @@ namespace PcLoadNavigator
                     catch (Exception) { }
                 }
                 proc.StandardInput.NewLine = "\n";
-                proc.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"clientInfo\":{\"name\":\"PcLoadNavigator\",\"title\":\"PC負荷ナビ\",\"version\":\"1.1.0\"}}}");
+                proc.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{\"clientInfo\":{\"name\":\"PcLoadNavigator\",\"title\":\"PC負荷ナビ\",\"version\":\"" + Program.Version + "\"}}}");
                 proc.StandardInput.Flush();
                 proc.StandardInput.WriteLine("{\"jsonrpc\":\"2.0\",\"method\":\"initialized\",\"params\":{}}");
                 proc.StandardInput.Flush();

@@ -127,7 +127,7 @@ namespace PcLoadNavigator
                 return false;
             }
             // PROCESS_TERMINATE | PROCESS_QUERY_LIMITED_INFORMATION
-            IntPtr handle = Native.OpenProcess(0x0001u | 0x1000u, false, selected.Pid);
+            IntPtr handle = Native.OpenProcess(0x0001u | Native.PROCESS_QUERY_LIMITED_INFORMATION, false, selected.Pid);
             if (handle == IntPtr.Zero)
             {
                 message = "プロセスを開けませんでした。すでに終了しているか、権限が足りません。";

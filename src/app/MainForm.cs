@@ -54,7 +54,7 @@ namespace PcLoadNavigator
         private DateTime lastMascotSave = DateTime.MinValue;
         private readonly System.Random mascotRng = new System.Random();
         private int mascotChoices;
-        private readonly Rectangle[] chipBounds = new Rectangle[2];
+        private readonly Rectangle[] chipBounds = new Rectangle[QuotaService.Count];
         private int hoverChip = -1;
         private int leftButtonsWidth;
         private bool windowReady;
@@ -101,7 +101,7 @@ namespace PcLoadNavigator
                 current = DemoData.Build();
                 history = DemoData.BuildHistory();
                 listView.SetSnapshot(current);
-                listView.SetExpanded(2, true);
+                listView.SetExpanded(Categorizer.Browser, true);
                 UpdateButtons();
             }
             else
@@ -459,7 +459,7 @@ namespace PcLoadNavigator
             for (int i = 0; i < chipBounds.Length; i++)
             {
                 if (chipBounds[i].Width <= 0 || !chipBounds[i].Contains(e.Location)) continue;
-                bool claudeLost = i == 1 && (all.Length <= i || all[i] == null || !all[i].Available);
+                bool claudeLost = i == QuotaService.ClaudeIndex && (all.Length <= i || all[i] == null || !all[i].Available);
                 if (claudeLost) { ShowClaudeSetupDialog(); return; }
                 quota.RefreshAsync();
                 headerPanel.Invalidate();
@@ -514,7 +514,7 @@ namespace PcLoadNavigator
             QuotaInfo[] all = quota.All;
             if (index < 0 || index >= all.Length || all[index] == null) return string.Empty;
             QuotaInfo q = all[index];
-            bool isClaude = index == 1;
+            bool isClaude = index == QuotaService.ClaudeIndex;
             var lines = new System.Collections.Generic.List<string>();
             lines.Add(q.Label);
             if (!q.Available)
@@ -634,7 +634,7 @@ namespace PcLoadNavigator
                     g.FillRectangle(dot, new Rectangle(row.X, row.Y + Theme.S(7), Theme.S(10), Theme.S(10)));
                 Theme.DrawText(g, d.Name, Theme.SmallBold, new Rectangle(row.X + Theme.S(15), row.Y, Theme.S(26), row.Height), Theme.Text, ContentAlignment.MiddleLeft);
                 string valueText = d.Available ? Fmt.MBpsExact(d.WriteMBps) : "-";
-                Color c = d.Available && d.WriteMBps >= 0.05 ? Theme.GaugeColor(d.WriteMBps / 150.0 * 100.0) : Theme.TextSub;
+                Color c = d.Available && d.WriteMBps >= 0.05 ? Theme.GaugeColor(d.WriteMBps / DiskMeter.ReferenceMBps * 100.0) : Theme.TextSub;
                 Theme.DrawText(g, valueText, Theme.BaseBold, new Rectangle(row.X + Theme.S(41), row.Y, row.Width - Theme.S(41), row.Height), c, ContentAlignment.MiddleLeft);
             }
         }
@@ -786,7 +786,7 @@ namespace PcLoadNavigator
                 int x = chart.X + (int)(frac * (chart.Width - barW));
                 int h = (int)(chart.Height * Math.Min(100, Math.Max(p.Cpu, Math.Max(p.Disk, p.Memory * 0.5))) / 100.0);
                 var bar = new Rectangle(x, chart.Bottom - h, barW, h);
-                Color col = Theme.CategoryColors[p.Category < 0 || p.Category >= 8 ? 7 : p.Category];
+                Color col = Theme.CategoryColors[p.Category < 0 || p.Category >= Categorizer.Count ? Categorizer.OtherApps : p.Category];
                 int alpha = p.Level == LoadLevel.High ? 255 : p.Level == LoadLevel.Medium ? 190 : 120;
                 using (var b = new SolidBrush(Color.FromArgb(alpha, col))) g.FillRectangle(b, bar);
             }
@@ -810,7 +810,7 @@ namespace PcLoadNavigator
             }
 
             int lx = chart.X, ly = legendTop;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < Categorizer.Count; i++)
             {
                 string lname = current != null && current.Categories != null && !string.IsNullOrEmpty(current.Categories[i].Name) ? current.Categories[i].Name : Categorizer.Names[i];
                 int lw = Theme.Measure(lname, Theme.Small).Width + Theme.S(26);
@@ -1263,7 +1263,7 @@ namespace PcLoadNavigator
                 {
                     HistoryPoint p = snap[i];
                     lines.AppendLine(string.Format("{0}  {1,5:0.0}%  {2,5:0.0}%  {3,5:0.0}%  {4} ({5})",
-                        Fmt.Time(p.Time), p.Cpu, p.Memory, p.Disk, Categorizer.Names[p.Category < 0 || p.Category >= 8 ? 7 : p.Category], Analyzer.LevelText(p.Level)));
+                        Fmt.Time(p.Time), p.Cpu, p.Memory, p.Disk, Categorizer.Names[p.Category < 0 || p.Category >= Categorizer.Count ? Categorizer.OtherApps : p.Category], Analyzer.LevelText(p.Level)));
                 }
                 if (snap.Length == 0) lines.AppendLine("(履歴はまだありません)");
                 lines.AppendLine();
