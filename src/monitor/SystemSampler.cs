@@ -160,11 +160,11 @@ namespace PcLoadNavigator
         void EvaluateWindowsUpdate(Snapshot snap)
         {
             // 根拠 1: プロセス自体が実際に動いている (アイドルの常駐ではない)。
-            CategoryInfo ms = snap.Categories[0];
+            CategoryInfo wu = snap.Categories[Categorizer.WindowsUpdate];
             bool hasActiveProcess = false;
-            for (int i = 0; i < ms.Processes.Count; i++)
+            for (int i = 0; i < wu.Processes.Count; i++)
             {
-                ProcInfo p = ms.Processes[i];
+                ProcInfo p = wu.Processes[i];
                 string name = Categorizer.Normalize(p.Name);
                 bool installer = name == "tiworker" || name == "trustedinstaller"
                               || name == "windowsupdatebox" || name == "setuphost";
@@ -177,7 +177,7 @@ namespace PcLoadNavigator
 
             // 根拠 2: 直近 2 時間に更新プログラムのログが実際に記録されたか。
             WindowsUpdateWatcher.LogState log = wuWatcher.Current;
-            bool logActivity = log.RecentActivity && ms.Processes.Count > 0;
+            bool logActivity = log.RecentActivity && wu.Processes.Count > 0;
 
             snap.WindowsUpdateActive = hasActiveProcess || logActivity;
 
@@ -186,7 +186,7 @@ namespace PcLoadNavigator
                 evidence = "更新関連のプロセスが実際に動いています。";
             else if (logActivity)
                 evidence = "更新プログラムのログが直近 2 時間に記録されています。";
-            else if (ms.Processes.Count > 0)
+            else if (wu.Processes.Count > 0)
                 evidence = "更新関連のプロセスは常駐していますが、ほとんど動いていません。";
             else
                 evidence = "更新関連のプロセスは動いていません。";
