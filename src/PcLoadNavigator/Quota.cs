@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 
@@ -72,7 +73,7 @@ namespace PcLoadNavigator
         }
 
         /// <summary>チップ表示ポリシー（純粋メソッド・テスト用）。
-        /// Always は常に true、Never は常に false、IfInstalled は (取得できた or インストール済み) で true。</summary>
+        /// Always は常に true、Never は常に false、Auto は (取得できた or インストール済み) で true。</summary>
         public static bool[] ChipVisibility(QuotaChipMode mode, bool[] hasData, bool[] installed)
         {
             int n = hasData == null ? 0 : hasData.Length;
@@ -113,7 +114,7 @@ namespace PcLoadNavigator
             {
                 return;
             }
-            ThreadPool.QueueUserWorkItem(new WaitCallback(delegate (object param0)
+            ThreadPool.QueueUserWorkItem(delegate
             {
                 DetectInstalled();
                 QuotaInfo cxInfo = null;
@@ -138,7 +139,7 @@ namespace PcLoadNavigator
                     try { updated(this, EventArgs.Empty); }
                     catch (Exception) { }
                 }
-            }));
+            });
         }
 
         private static QuotaInfo Failed(string label, string message)
@@ -477,16 +478,16 @@ namespace PcLoadNavigator
                 }
                 var info = new Native.JOBOBJECT_EXTENDED_LIMIT_INFORMATION();
                 info.BasicLimitInformation.LimitFlags = 0x2000u; // JOB_OBJECT_LIMIT_KILL_ON_JOB_CLOSE
-                int size = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Native.JOBOBJECT_EXTENDED_LIMIT_INFORMATION));
-                IntPtr buffer = System.Runtime.InteropServices.Marshal.AllocHGlobal(size);
+                int size = Marshal.SizeOf(typeof(Native.JOBOBJECT_EXTENDED_LIMIT_INFORMATION));
+                IntPtr buffer = Marshal.AllocHGlobal(size);
                 try
                 {
-                    System.Runtime.InteropServices.Marshal.StructureToPtr(info, buffer, false);
+                    Marshal.StructureToPtr(info, buffer, false);
                     Native.SetInformationJobObject(job, 9, buffer, (uint)size); // JobObjectExtendedLimitInformation
                 }
                 finally
                 {
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(buffer);
+                    Marshal.FreeHGlobal(buffer);
                 }
                 return job;
             }
@@ -569,7 +570,7 @@ namespace PcLoadNavigator
             {
                 return;
             }
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.Append("{");
             sb.Append("\"label\":").Append(Json.Str(q.Label)).Append(',');
             sb.Append("\"available\":").Append(q.Available ? "true" : "false").Append(',');
