@@ -227,8 +227,7 @@ namespace PcLoadNavigator
         private static int IndexOfKey(string s, string key)
         {
             string token = "\"" + key + "\"";
-            int at = s.IndexOf(token, StringComparison.Ordinal);
-            return at;
+            return s.IndexOf(token, StringComparison.Ordinal);
         }
 
         private static int SkipObject(string s, int start)

@@ -138,7 +138,7 @@ namespace PcLoadNavigator
                         MainForm form = mainForm;
                         if (form != null)
                         {
-                            form.SafeInvoke((MethodInvoker)delegate() { form.RestoreWindow(); });
+                            form.SafeInvoke(delegate { form.RestoreWindow(); });
                         }
                     }, null, -1, false);
             }
@@ -186,10 +186,10 @@ namespace PcLoadNavigator
                         cap.TestExpand(cap.TestMainCauseIndex, true);
                         cap.TestSelect(cap.TestMainCauseIndex, -1);
                     }
-                    for (int size_i = 0; size_i < sizes.GetLength(0); size_i++)
+                    for (int i = 0; i < sizes.GetLength(0); i++)
                     {
-                        int w = sizes[size_i, 0];
-                        int h = sizes[size_i, 1];
+                        int w = sizes[i, 0];
+                        int h = sizes[i, 1];
                         cap.Size = new Size(Theme.S(w), Theme.S(h));
                         Application.DoEvents();
                         if (!live) { cap.TestSelect(Categorizer.Browser, -1); }

@@ -257,8 +257,8 @@ namespace PcLoadNavigator
             {
                 switch (SharedRuntimeVendor(path, origin))
                 {
-                    case Categorizer.AiVendor.CodexTool:
-                    case Categorizer.AiVendor.ClaudeTool:
+                    case AiVendor.CodexTool:
+                    case AiVendor.ClaudeTool:
                         return AiTools;
                 }
                 // AI イラストの痕跡語をパス、次に起動元コマンドラインで確認する。
@@ -271,7 +271,7 @@ namespace PcLoadNavigator
             // AI ツール。名前で当たらない場合はパス語から判別する。
             if (In(CodexNames, n) || In(extraCodexNames, n) ||
                 In(ClaudeNames, n) || In(extraClaudeNames, n)) return AiTools;
-            if (EvidenceVendor(path) != Categorizer.AiVendor.None) return AiTools;
+            if (EvidenceVendor(path) != AiVendor.None) return AiTools;
 
             // AI イラスト
             if (In(AiArtNames, n) || In(extraAiArtNames, n)) return AiArt;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -47,12 +48,12 @@ namespace PcLoadNavigator
         private NotifyIcon tray;
         private ContextMenuStrip trayMenu;
         private ToolStripMenuItem trayNotifyItem;
-        private readonly System.Collections.Generic.List<ToolStripMenuItem> trayIntervalItems = new System.Collections.Generic.List<ToolStripMenuItem>();
+        private readonly List<ToolStripMenuItem> trayIntervalItems = new List<ToolStripMenuItem>();
         private Image mascot;
         private string mascotName = string.Empty;
         private DateTime lastMascotSwitch = DateTime.MinValue;
         private DateTime lastMascotSave = DateTime.MinValue;
-        private readonly System.Random mascotRng = new System.Random();
+        private readonly Random mascotRng = new Random();
         private int mascotChoices;
         private readonly Rectangle[] chipBounds = new Rectangle[QuotaService.Count];
         private int hoverChip = -1;
@@ -344,7 +345,7 @@ namespace PcLoadNavigator
             FitButton(btnNotify);
             FitButton(btnInterval);
             FitButton(btnMascot);
-            var left = new System.Collections.Generic.List<Button>();
+            var left = new List<Button>();
             left.Add(btnHistory);
             left.Add(btnNotify);
             left.Add(btnInterval);
@@ -356,7 +357,7 @@ namespace PcLoadNavigator
             int leftAvail = headerPanel.Width - pad * 2 - buttonsWidth - Theme.S(12);
             if (leftNeed > leftAvail && leftAvail > leftGap)
             {
-                double f = (double)(leftAvail - leftGap) / (double)Math.Max(1, leftNeed - leftGap);
+                double f = (double)(leftAvail - leftGap) / Math.Max(1, leftNeed - leftGap);
                 leftNeed = leftGap;
                 for (int i = 0; i < left.Count; i++)
                 {
@@ -515,7 +516,7 @@ namespace PcLoadNavigator
             if (index < 0 || index >= all.Length || all[index] == null) return string.Empty;
             QuotaInfo q = all[index];
             bool isClaude = index == QuotaService.ClaudeIndex;
-            var lines = new System.Collections.Generic.List<string>();
+            var lines = new List<string>();
             lines.Add(q.Label);
             if (!q.Available)
             {
@@ -531,7 +532,7 @@ namespace PcLoadNavigator
             return string.Join("\r\n", lines.ToArray());
         }
 
-        private static void AppendQuotaWindow(System.Collections.Generic.List<string> lines, string window, double remaining, DateTime resets, DateTime now)
+        private static void AppendQuotaWindow(List<string> lines, string window, double remaining, DateTime resets, DateTime now)
         {
             if (remaining < 0) return;
             string w = window.Length > 0 ? window : "利用枠";
@@ -609,7 +610,7 @@ namespace PcLoadNavigator
         {
             DriveWrite[] drives = current == null ? null : current.DriveWrites;
             if (drives == null) return new int[0];
-            var present = new System.Collections.Generic.List<int>();
+            var present = new List<int>();
             for (int i = 0; i < drives.Length && i < 2; i++)
             {
                 if (drives[i] != null && drives[i].Present) present.Add(i);
@@ -1531,14 +1532,14 @@ namespace PcLoadNavigator
             return bmp;
         }
 
-        public System.Collections.Generic.List<string> CheckLayout()
+        public List<string> CheckLayout()
         {
-            var problems = new System.Collections.Generic.List<string>();
+            var problems = new List<string>();
             PerformLayout();
             LayoutHeader();
             LayoutContent();
             LayoutAction();
-            var buttons = new System.Collections.Generic.List<Button>();
+            var buttons = new List<Button>();
             CollectButtons(this, buttons);
             if (buttons.Count == 0) problems.Add("操作ボタンが 1 つも見つかりません");
             for (int i = 0; i < buttons.Count; i++)
@@ -1587,7 +1588,7 @@ namespace PcLoadNavigator
             return problems;
         }
 
-        private static void CollectButtons(Control root, System.Collections.Generic.List<Button> found)
+        private static void CollectButtons(Control root, List<Button> found)
         {
             foreach (Control c in root.Controls)
             {
@@ -1642,7 +1643,7 @@ namespace PcLoadNavigator
         public int TestFirstPid(int category)
         {
             if (current == null || category < 0 || category >= current.Categories.Length) return -1;
-            System.Collections.Generic.List<ProcInfo> procs = current.Categories[category].Processes;
+            List<ProcInfo> procs = current.Categories[category].Processes;
             if (procs.Count <= 0) return -1;
             return procs[0].Pid;
         }
