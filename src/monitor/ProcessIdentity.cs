@@ -124,8 +124,6 @@ namespace PcLoadNavigator
     /// <summary>標本ごとに親を調べ、共用ランタイムの起動元をプロセスごとに 1 回だけ読む。</summary>
     public sealed class ProcessIdentityCache
     {
-        private const uint TH32CS_SNAPPROCESS = 0x2;
-
         private struct Parent
         {
             public int Pid;
@@ -145,7 +143,7 @@ namespace PcLoadNavigator
         public void BeginSample()
         {
             var next = new Dictionary<int, Parent>();
-            IntPtr snap = Native.CreateToolhelp32Snapshot(TH32CS_SNAPPROCESS, 0);
+            IntPtr snap = Native.CreateToolhelp32Snapshot(Native.TH32CS_SNAPPROCESS, 0);
             if (snap != IntPtr.Zero && snap != new IntPtr(-1))
             {
                 try
