@@ -10,7 +10,7 @@ using Xunit;
 
 namespace PcLoadNavigator.Tests
 {
-    /// <summary>The main window in the normal start, one test a job.</summary>
+    /// <summary>The main window in the normal start, used as a user uses it.</summary>
     public class MainFormTests
     {
         public MainFormTests()

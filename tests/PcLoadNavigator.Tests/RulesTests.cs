@@ -6,7 +6,7 @@ using Xunit;
 
 namespace PcLoadNavigator.Tests
 {
-    /// <summary>The rules the jobs rest on: settings, history, JSON, accounting, analysis, daily log, mascot order.</summary>
+    /// <summary>The rules under the window: settings, history, JSON, accounting, analysis, daily log, mascot order.</summary>
     public class RulesTests
     {
         [Fact]
