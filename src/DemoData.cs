@@ -56,51 +56,51 @@ namespace PcLoadNavigator
             s.Categories = Categorizer.CreateEmpty();
 
             // Windows Update の常駐プロセス（待機中なのでほとんど動いていない）
-            Add(s, P("MoUsoCoreWorker", 3120, @"C:\Windows\System32\MoUsoCoreWorker.exe", 0, 0.6, 42, 0.2));
+            Add(s, P("MoUsoCoreWorker", 3120, @"C:\Windows\System32\MoUsoCoreWorker.exe", Categorizer.WindowsUpdate, 0.6, 42, 0.2));
 
-            Add(s, P("MsMpEng", 2288, @"C:\ProgramData\Microsoft\Windows Defender\MsMpEng.exe", 1, 4.2, 320, 3.1));
-            Add(s, P("SecurityHealthService", 4412, @"C:\Windows\System32\SecurityHealthService.exe", 1, 0.3, 24, 0));
+            Add(s, P("MsMpEng", 2288, @"C:\ProgramData\Microsoft\Windows Defender\MsMpEng.exe", Categorizer.Antivirus, 4.2, 320, 3.1));
+            Add(s, P("SecurityHealthService", 4412, @"C:\Windows\System32\SecurityHealthService.exe", Categorizer.Antivirus, 0.3, 24, 0));
 
-            Add(s, P("chrome", 9120, @"C:\Program Files\Google\Chrome\Application\chrome.exe", 2, 18.4, 1180, 6.2));
-            Add(s, P("chrome", 9344, @"C:\Program Files\Google\Chrome\Application\chrome.exe", 2, 7.1, 640, 1.4));
-            Add(s, P("msedge", 10240, @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe", 2, 5.2, 520, 0.8));
-            Add(s, P("msedgewebview2", 10310, @"C:\Program Files (x86)\Microsoft\EdgeWebView\Application\msedgewebview2.exe", 2, 2.0, 210, 0.2));
+            Add(s, P("chrome", 9120, @"C:\Program Files\Google\Chrome\Application\chrome.exe", Categorizer.Browser, 18.4, 1180, 6.2));
+            Add(s, P("chrome", 9344, @"C:\Program Files\Google\Chrome\Application\chrome.exe", Categorizer.Browser, 7.1, 640, 1.4));
+            Add(s, P("msedge", 10240, @"C:\Program Files (x86)\Microsoft\Edge\Application\msedge.exe", Categorizer.Browser, 5.2, 520, 0.8));
+            Add(s, P("msedgewebview2", 10310, @"C:\Program Files (x86)\Microsoft\EdgeWebView\Application\msedgewebview2.exe", Categorizer.Browser, 2.0, 210, 0.2));
 
             // AI 系：同じ node.exe を別のツールの子どもにして、親で名前が変わることを見せる
-            Add(s, P("ChatGPT", 7788, @"C:\Users\demo\AppData\Local\Programs\ChatGPT\ChatGPT.exe", 3, 6.6, 730, 1.1));
-            Add(s, Shared(P("node", 7912, @"C:\Users\demo\.codex\bin\node.exe", 3, 3.4, 260, 0.6),
+            Add(s, P("ChatGPT", 7788, @"C:\Users\demo\AppData\Local\Programs\ChatGPT\ChatGPT.exe", Categorizer.AiTools, 6.6, 730, 1.1));
+            Add(s, Shared(P("node", 7912, @"C:\Users\demo\.codex\bin\node.exe", Categorizer.AiTools, 3.4, 260, 0.6),
                           @"""C:\Users\demo\.codex\bin\node.exe"" C:\Users\demo\.codex\bin\codex.js serve",
                           "ChatGPT", 7788));
-            Add(s, P("Claude", 7840, @"C:\Users\demo\AppData\Local\Programs\Claude\Claude.exe", 3, 4.2, 560, 0.9));
-            Add(s, Shared(P("node", 7980, @"C:\Program Files\nodejs\node.exe", 3, 2.7, 310, 0.4),
+            Add(s, P("Claude", 7840, @"C:\Users\demo\AppData\Local\Programs\Claude\Claude.exe", Categorizer.AiTools, 4.2, 560, 0.9));
+            Add(s, Shared(P("node", 7980, @"C:\Program Files\nodejs\node.exe", Categorizer.AiTools, 2.7, 310, 0.4),
                           @"""C:\Program Files\nodejs\node.exe"" C:\Users\demo\.claude\local\claude-code\cli.js",
                           "WindowsTerminal", 9600));
 
-            Add(s, Shared(P("python", 65280, @"C:\Python312\python.exe", 4, 18.2, 8400, 3.2),
+            Add(s, Shared(P("python", 65280, @"C:\Python312\python.exe", Categorizer.AiArt, 18.2, 8400, 3.2),
                           @"""C:\Python312\python.exe"" D:\AI\stable-diffusion-webui\launch.py --xformers",
                           "WindowsTerminal", 9600));
-            Add(s, P("Eagle", 25020, @"C:\Program Files\Eagle\Eagle.exe", 4, 1.4, 1400, 0.5));
-            Add(s, P("StabilityMatrix", 29484, @"C:\Users\demo\AppData\Roaming\StabilityMatrix\StabilityMatrix.exe", 4, 0.6, 610, 0.1));
+            Add(s, P("Eagle", 25020, @"C:\Program Files\Eagle\Eagle.exe", Categorizer.AiArt, 1.4, 1400, 0.5));
+            Add(s, P("StabilityMatrix", 29484, @"C:\Users\demo\AppData\Roaming\StabilityMatrix\StabilityMatrix.exe", Categorizer.AiArt, 0.6, 610, 0.1));
 
-            Add(s, P("dwm", 1584, @"C:\Windows\System32\dwm.exe", 5, 2.4, 180, 0.1));
-            Add(s, P("explorer", 6120, @"C:\Windows\explorer.exe", 5, 1.2, 240, 0.3));
-            Add(s, P("SearchIndexer", 3980, @"C:\Windows\System32\SearchIndexer.exe", 5, 0.9, 130, 2.4));
-            Add(s, P("svchost", 1320, @"C:\Windows\System32\svchost.exe", 5, 0.7, 90, 0.1));
+            Add(s, P("dwm", 1584, @"C:\Windows\System32\dwm.exe", Categorizer.WindowsFeature, 2.4, 180, 0.1));
+            Add(s, P("explorer", 6120, @"C:\Windows\explorer.exe", Categorizer.WindowsFeature, 1.2, 240, 0.3));
+            Add(s, P("SearchIndexer", 3980, @"C:\Windows\System32\SearchIndexer.exe", Categorizer.WindowsFeature, 0.9, 130, 2.4));
+            Add(s, P("svchost", 1320, @"C:\Windows\System32\svchost.exe", Categorizer.WindowsFeature, 0.7, 90, 0.1));
 
-            Add(s, P("OneDrive", 8460, @"C:\Users\demo\AppData\Local\Microsoft\OneDrive\OneDrive.exe", 6, 2.8, 210, 12.5));
-            Add(s, P("Dropbox", 8620, @"C:\Program Files (x86)\Dropbox\Client\Dropbox.exe", 6, 1.1, 320, 4.0));
+            Add(s, P("OneDrive", 8460, @"C:\Users\demo\AppData\Local\Microsoft\OneDrive\OneDrive.exe", Categorizer.CloudSync, 2.8, 210, 12.5));
+            Add(s, P("Dropbox", 8620, @"C:\Program Files (x86)\Dropbox\Client\Dropbox.exe", Categorizer.CloudSync, 1.1, 320, 4.0));
 
-            Add(s, P("Excel", 11020, @"C:\Program Files\Microsoft Office\root\Office16\EXCEL.EXE", 7, 3.1, 480, 0.4));
-            Add(s, P("Teams", 11460, @"C:\Users\demo\AppData\Local\Microsoft\Teams\Teams.exe", 7, 1.6, 390, 0.2));
-            Add(s, P("Slack", 11700, @"C:\Users\demo\AppData\Local\slack\slack.exe", 7, 0.9, 300, 0.1));
-            Add(s, Shared(P("node", 12040, @"C:\Program Files\nodejs\node.exe", 7, 12.8, 620, 1.9),
+            Add(s, P("Excel", 11020, @"C:\Program Files\Microsoft Office\root\Office16\EXCEL.EXE", Categorizer.OtherApps, 3.1, 480, 0.4));
+            Add(s, P("Teams", 11460, @"C:\Users\demo\AppData\Local\Microsoft\Teams\Teams.exe", Categorizer.OtherApps, 1.6, 390, 0.2));
+            Add(s, P("Slack", 11700, @"C:\Users\demo\AppData\Local\slack\slack.exe", Categorizer.OtherApps, 0.9, 300, 0.1));
+            Add(s, Shared(P("node", 12040, @"C:\Program Files\nodejs\node.exe", Categorizer.OtherApps, 12.8, 620, 1.9),
                           @"""C:\Program Files\nodejs\node.exe"" D:\work\shop-api\src\server.js --port 3000",
                           "Code", 9800));
-            Add(s, Shared(P("node", 12180, @"C:\Program Files\nodejs\node.exe", 7, 5.4, 410, 0.7),
+            Add(s, Shared(P("node", 12180, @"C:\Program Files\nodejs\node.exe", Categorizer.OtherApps, 5.4, 410, 0.7),
                           @"""C:\Program Files\nodejs\node.exe"" D:\work\docs-site\node_modules\.bin\vite build",
                           "WindowsTerminal", 9600));
             // 情報が集まらなかったプロセス。出どころの手がかりを持たない。
-            Add(s, Unknown(P("python", UnknownRuntimePid, @"C:\Python312\python.exe", 7, 3.9, 280, 0.5)));
+            Add(s, Unknown(P("python", UnknownRuntimePid, @"C:\Python312\python.exe", Categorizer.OtherApps, 3.9, 280, 0.5)));
 
             Accounting.ReconcileCpu(s.Categories, s.CpuPercent);
             Accounting.ReconcileMemory(s.Categories, s.MemoryUsedBytes);
@@ -142,7 +142,7 @@ namespace PcLoadNavigator
             HistoryStore store = new HistoryStore();
             DateTime start = new DateTime(2026, 1, 1, 14, 0, 15);
             // 主原因が変わるようにカテゴリを固定で散らす
-            int[] cycle = { 2, 2, 6, 3, 1, 5 };
+            int[] cycle = { Categorizer.Browser, Categorizer.Browser, Categorizer.CloudSync, Categorizer.AiTools, Categorizer.Antivirus, Categorizer.WindowsFeature };
             for (int i = 0; i < 180; i++)
             {
                 HistoryPoint p = new HistoryPoint();
