@@ -1109,6 +1109,7 @@ namespace PcLoadNavigator
             if (files.Length <= 1) { ToggleMascot(); return; }
             var menu = new ContextMenuStrip();
             menu.Font = Theme.Base;
+            menu.Closed += (s, e) => BeginInvoke(new MethodInvoker(menu.Dispose));
             var off = new ToolStripMenuItem("表示しない");
             off.Checked = !settings.ShowMascot;
             off.Click += (s, e) => { settings.ShowMascot = false; SaveSettings(); UpdateButtons(); detailPanel.Invalidate(); };
@@ -1227,6 +1228,7 @@ namespace PcLoadNavigator
         {
             var menu = new ContextMenuStrip();
             menu.Font = Theme.Base;
+            menu.Closed += (s, e) => BeginInvoke(new MethodInvoker(menu.Dispose));
             for (int i = 0; i < AppSettings.AllowedIntervals.Length; i++)
             {
                 int seconds = AppSettings.AllowedIntervals[i];
