@@ -86,6 +86,8 @@ namespace PcLoadNavigator
 
         public void Save()
         {
+            // 写しを取る前に印を下ろす。その後に足された点は次の保存で書く
+            lock (gate) { dirty = false; }
             var sb = new StringBuilder();
             foreach (HistoryPoint p in Snapshot())
             {
@@ -99,7 +101,6 @@ namespace PcLoadNavigator
                   .Append(p.WriteB.ToString("0.00", CultureInfo.InvariantCulture)).Append("\r\n");
             }
             Storage.WriteAtomic(FilePath, sb.ToString());
-            lock (gate) { dirty = false; }
         }
 
         public void SaveIfDirty()
